@@ -333,7 +333,7 @@ namespace TelvoNia
             PdfDocument content2 = PdfReader.Open(files[1], PdfDocumentOpenMode.Import);
             PdfDocument m_doc = new PdfDocument();
             m_doc.PageLayout = PdfPageLayout.TwoPageLeft;
-            XFont font = new XFont("Verdana", 10.0, XFontStyle.Bold);
+            XFont font = new XFont("Verdana", 10.0, XFontStyleEx.Bold);
             XStringFormat format = new XStringFormat();
             format.Alignment = XStringAlignment.Center;
             format.LineAlignment = XLineAlignment.Far;
