@@ -96,6 +96,7 @@ namespace PDFCreator
 		{
 			clsPDFCreatorOptions opt = _options.Copy();
 			clsPDFCreator started = _started;
+			bool ready;
 			try
 			{
 				if (opt.UseAutosave == 0)
@@ -109,18 +110,17 @@ namespace PDFCreator
 					doc.AddPage(page);
 				doc.Save(output);
 				_outputFilename = output;
+				ready = true;
 			}
 			catch (Exception ex)
 			{
 				_error = new clsPDFCreatorError { Number = 1, Description = ex.Message };
-				Interlocked.Decrement(ref _printJobs);
-				if (started != null && started.eError != null)
-					started.eError();
-				return;
+				ready = false;
 			}
 			Interlocked.Decrement(ref _printJobs);
-			if (started != null && started.eReady != null)
-				started.eReady();
+			Action done = started == null ? null : ready ? started.eReady : started.eError;
+			if (done != null)
+				done();
 		}
 	}
 }
