@@ -304,7 +304,7 @@ namespace TelvoNia
             {
                 // Creates the output folder if needed. A failed save only prints to the console
                 // and keeps the sources.
-                System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(filename));
+                System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(filename)));
                 doc.Save(filename);
             }
             catch (Exception ee)
@@ -377,7 +377,7 @@ namespace TelvoNia
 
             try
             {
-                System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(filename));
+                System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(filename)));
                 m_doc.Save(filename);
             }
             catch (Exception ee)

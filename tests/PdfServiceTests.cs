@@ -12,14 +12,18 @@ namespace TelvoNia.Tests
 	public class PdfServiceTests : IDisposable
 	{
 		private readonly string _dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+		private readonly string _cwd = Environment.CurrentDirectory;
 
 		public PdfServiceTests()
 		{
 			Directory.CreateDirectory(_dir);
+			// Output names without a folder land here.
+			Environment.CurrentDirectory = _dir;
 		}
 
 		public void Dispose()
 		{
+			Environment.CurrentDirectory = _cwd;
 			Directory.Delete(_dir, true);
 		}
 
@@ -174,6 +178,11 @@ namespace TelvoNia.Tests
 			Assert.Equal(1, PageCount(output));
 			Assert.True(File.Exists(one));
 			Assert.True(File.Exists(broken));
+
+			pdf.PdfConcat(new string[] { one }, "concat.pdf", true);
+
+			Assert.Equal(1, PageCount(Path.Combine(_dir, "concat.pdf")));
+			Assert.False(File.Exists(one));
 		}
 
 		[Fact]
@@ -184,6 +193,10 @@ namespace TelvoNia.Tests
 			pdf.PdfCombine(new string[] { MakePdf("three.pdf", 3), MakePdf("five.pdf", 5) }, output, false);
 
 			Assert.Equal(10, PageCount(output));
+
+			pdf.PdfCombine(new string[] { MakePdf("one.pdf", 1), MakePdf("two.pdf", 2) }, "pair.pdf", false);
+
+			Assert.Equal(4, PageCount(Path.Combine(_dir, "pair.pdf")));
 		}
 	}
 }
