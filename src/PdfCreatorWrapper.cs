@@ -385,6 +385,13 @@ namespace TelvoNia
                 System.Console.WriteLine(ee.Message);
                 del = false;
             }
+            if (del)
+                foreach (string file in new string[] { files[0], files[1] })
+                    try
+                    {
+                        File.Delete(file);
+                    }
+                    catch { }
         }
 
     }
