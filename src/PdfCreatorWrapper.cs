@@ -331,8 +331,8 @@ namespace TelvoNia
             // Needs at least two entries; only files[0] and files[1] are used.
             PdfDocument content1 = PdfReader.Open(files[0], PdfDocumentOpenMode.Import);
             PdfDocument content2 = PdfReader.Open(files[1], PdfDocumentOpenMode.Import);
-            PdfDocument m_doc = new PdfDocument();
-            m_doc.PageLayout = PdfPageLayout.TwoPageLeft;
+            PdfDocument doc = new PdfDocument();
+            doc.PageLayout = PdfPageLayout.TwoPageLeft;
             XFont font = new XFont("Verdana", 10.0, XFontStyleEx.Bold);
             XStringFormat format = new XStringFormat();
             format.Alignment = XStringAlignment.Center;
@@ -347,8 +347,8 @@ namespace TelvoNia
             // and 5 pages give 10 output pages, and the left pages for indexes 3 and 4 stay blank.
             for (int idx = 0; idx < max; idx++)
             {
-                page = m_doc.AddPage();
-                PdfPage page2 = m_doc.AddPage();
+                page = doc.AddPage();
+                PdfPage page2 = doc.AddPage();
                 if (form1.PageCount > idx)
                 {
                     gfx = XGraphics.FromPdfPage(page);
@@ -378,7 +378,7 @@ namespace TelvoNia
             try
             {
                 System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(filename)));
-                m_doc.Save(filename);
+                doc.Save(filename);
             }
             catch (Exception ee)
             {
